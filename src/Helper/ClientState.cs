@@ -1,0 +1,5 @@
+using MeldeZo.Protocol;
+
+namespace MeldeZo.Helper;
+
+public enum ClientState { Connecting, WaitingForOwner, ShowingCode, Connected, Reconnecting, Ended }
