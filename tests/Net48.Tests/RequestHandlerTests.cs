@@ -24,7 +24,8 @@ public class RequestHandlerTests
         Assert.Equal(("response", "r1", null), (response.Text("type"), response.Text("id"), response.Text("error")));
         var result = response.Map("result");
         Assert.Equal(("exited", 3L, "hi\n"), (result.Text("state"), result.Number("exit_code", -1), result.Text("output")));
-        await Task.Delay(100);
+        // The activity takes its status as the command ends, on another thread.
+        for (var i = 0; i < 250 && activity!.Status == "running"; i++) await Task.Delay(20);
         Assert.Equal(("run_command", "echo hi && exit 3", "exit code 3", "hi\n"), (activity!.Verb, activity.Summary, activity.Status, activity.Output()));
     }
 
