@@ -213,7 +213,7 @@ namespace MeldeZo.Protocol
             // Both sides must pass the helper key before the console key, or the transcripts
             // differ.
             using (var sha = SHA256.Create())
-                return sha.ComputeHash(Keys.Labelled("MeldeZo handshake v1", Bytes.Concat(session.ToByteArray(), helperKey, consoleKey)));
+                return sha.ComputeHash(Keys.Labelled(Labels.Handshake, Bytes.Concat(session.ToByteArray(), helperKey, consoleKey)));
         }
 
         internal static SessionSecrets Derive(ECDiffieHellman own, byte[] peerKey, byte[] transcript)
@@ -224,7 +224,7 @@ namespace MeldeZo.Protocol
                 // master is bound to the session id and both public keys.
                 byte[] master = own.DeriveKeyFromHmac(peer.PublicKey, HashAlgorithmName.SHA256, transcript);
                 // 64+64 (directional keys) + 8 bytes for the short comparison code - no separate pass needed.
-                byte[] big = Expand(master, Encoding.ASCII.GetBytes("MeldeZo session keys v1"), 64 + 64 + 8);
+                byte[] big = Expand(master, Encoding.ASCII.GetBytes(Labels.SessionKeys), 64 + 64 + 8);
                 // The last 8 bytes, read big-endian, give the comparison code. A value of 42
                 // becomes "000042", and both sides print the same digits.
                 ulong codeValue = Bytes.ToUInt64(big, 128);
@@ -268,13 +268,13 @@ namespace MeldeZo.Protocol
         public HelperHandshake(Guid session) { _session = session; _ownPublic = Keys.Export(_own.ExportParameters(false)); }
 
         /// <summary>Message one: 0x01 || public key.</summary>
-        public byte[] Hello() => Bytes.Concat(new byte[] { 1 }, _ownPublic);
+        public byte[] Hello() => Bytes.Concat(new[] { (byte)LinkFrame.Hello }, _ownPublic);
 
         /// <summary>Checks the console's signed reply against the pinned key and returns the secrets.</summary>
         public SessionSecrets Complete(byte[] reply, byte[] consoleIdentity)
         {
             // The reply is 129 bytes: type 2, a 64-byte key, and a 64-byte signature.
-            if (reply.Length != 1 + Keys.PublicLength + Keys.SignatureLength || reply[0] != 2)
+            if (reply.Length != 1 + Keys.PublicLength + Keys.SignatureLength || reply[0] != (byte)LinkFrame.Reply)
                 throw new CryptographicException("Malformed handshake reply.");
             var consoleKey = Bytes.Slice(reply, 1, Keys.PublicLength);
             var signature = Bytes.Slice(reply, 1 + Keys.PublicLength, Keys.SignatureLength);
@@ -282,7 +282,7 @@ namespace MeldeZo.Protocol
 
             // The signature covers the session id and both public keys, so a relay that swaps
             // either key fails here.
-            if (!Keys.Verify(consoleIdentity, "MeldeZo console reply v1", transcript, signature))
+            if (!Keys.Verify(consoleIdentity, Labels.ConsoleReply, transcript, signature))
                 throw new CryptographicException("The reply was not signed by the expected Console.");
 
             return SessionSecrets.Derive(_own, consoleKey, transcript);
@@ -297,7 +297,7 @@ namespace MeldeZo.Protocol
         public static (byte[] Reply, SessionSecrets Secrets) Respond(Guid session, byte[] hello, ECDsa identity)
         {
             // The hello is 65 bytes: type 1 and a 64-byte key.
-            if (hello.Length != 1 + Keys.PublicLength || hello[0] != 1) throw new CryptographicException("Malformed handshake hello.");
+            if (hello.Length != 1 + Keys.PublicLength || hello[0] != (byte)LinkFrame.Hello) throw new CryptographicException("Malformed handshake hello.");
             var helperKey = Bytes.Slice(hello, 1, Keys.PublicLength);
 
             // The console's ephemeral key lives only long enough to derive and sign.
@@ -306,8 +306,8 @@ namespace MeldeZo.Protocol
                 byte[] ownPublic = Keys.Export(own.ExportParameters(false));
                 byte[] transcript = SessionSecrets.Transcript(session, helperKey, ownPublic);
                 SessionSecrets secrets = SessionSecrets.Derive(own, helperKey, transcript);
-                byte[] signature = Keys.Sign(identity, "MeldeZo console reply v1", transcript);
-                return (Bytes.Concat(new byte[] { 2 }, ownPublic, signature), secrets);
+                byte[] signature = Keys.Sign(identity, Labels.ConsoleReply, transcript);
+                return (Bytes.Concat(new[] { (byte)LinkFrame.Reply }, ownPublic, signature), secrets);
             }
         }
     }
