@@ -1,5 +1,3 @@
-using MeldeZo.Protocol;
-
 namespace MeldeZo.Helper;
 
 public enum ClientState { Connecting, WaitingForOwner, ShowingCode, Connected, Reconnecting, Ended }

@@ -1,11 +1,7 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Net.WebSockets;
 using System.Text;
 using System.Windows;
-using System.Windows.Threading;
 using MeldeZo.Protocol;
 
 [assembly: System.Reflection.AssemblyTitle("Remote Support")]
