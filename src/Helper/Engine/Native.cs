@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using Microsoft.Win32;
@@ -291,7 +292,7 @@ public sealed class BackupStore
     // SYSTEM and the current account may open it.
     private static void CreatePrivate(string folder)
     {
-        var security = new System.Security.AccessControl.DirectorySecurity();
+        var security = new DirectorySecurity();
         // Parent permissions are not inherited, so only the entries added below apply.
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
         // The account this process runs as, not whoever is signed in at the console.
@@ -302,11 +303,11 @@ public sealed class BackupStore
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             identity.User!,
         })
-            security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                who, System.Security.AccessControl.FileSystemRights.FullControl,
-                System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
-                System.Security.AccessControl.PropagationFlags.None,
-                System.Security.AccessControl.AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(
+                who, FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                PropagationFlags.None,
+                AccessControlType.Allow));
         Directory.CreateDirectory(Path.GetDirectoryName(folder)!);
         // The ACL is applied as the folder is created, so it is never open with looser access.
         Directory.CreateDirectory(folder, security);
@@ -318,7 +319,7 @@ public sealed class BackupStore
 public sealed class OutputBuffer
 {
     public const int MaxChars = 4 * 1024 * 1024;
-    private readonly System.Text.StringBuilder _text = new();
+    private readonly StringBuilder _text = new();
     private long _dropped;
     private int _lineStart;
     private bool _pendingReturn;
