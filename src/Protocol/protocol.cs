@@ -223,13 +223,13 @@ namespace MeldeZo.Protocol
                 // master is bound to the session id and both public keys.
                 byte[] master = own.DeriveKeyFromHmac(peer.PublicKey, HashAlgorithmName.SHA256, transcript);
                 // 64+64 (directional keys) + 8 bytes for the short comparison code - no separate pass needed.
-                byte[] big = Expand(master, Encoding.ASCII.GetBytes(Labels.SessionKeys), 64 + 64 + 8);
+                byte[] expanded = Expand(master, Encoding.ASCII.GetBytes(Labels.SessionKeys), 2 * SecureLink.KeyLength + 8);
                 // The last 8 bytes, read big-endian, give the comparison code. A value of 42
                 // becomes "000042", and both sides print the same digits.
-                ulong codeValue = Bytes.ToUInt64(big, 128);
+                ulong codeValue = Bytes.ToUInt64(expanded, 2 * SecureLink.KeyLength);
                 return new SessionSecrets {
-                    HelperToConsole = Bytes.Slice(big, 0, 64),
-                    ConsoleToHelper = Bytes.Slice(big, 64, 64),
+                    HelperToConsole = Bytes.Slice(expanded, 0, SecureLink.KeyLength),
+                    ConsoleToHelper = Bytes.Slice(expanded, SecureLink.KeyLength, SecureLink.KeyLength),
                     Code = (codeValue % 1000000UL).ToString("D6")
                 };
             }
@@ -382,10 +382,10 @@ namespace MeldeZo.Protocol
         public SecureLink(byte[] sendKey, byte[] receiveKey, Action<byte[]> transmit, Action<byte[]> deliver)
         {
             // Each 64-byte key splits into a 32-byte AES-256 key followed by a 32-byte HMAC key.
-            _sendEnc = Bytes.Slice(sendKey, 0, TagLength);
-            _sendMac = Bytes.Slice(sendKey, TagLength, TagLength);
-            _recvEnc = Bytes.Slice(receiveKey, 0, TagLength);
-            _recvMac = Bytes.Slice(receiveKey, TagLength, TagLength);
+            _sendEnc = Bytes.Slice(sendKey, 0, KeyLength / 2);
+            _sendMac = Bytes.Slice(sendKey, KeyLength / 2, KeyLength / 2);
+            _recvEnc = Bytes.Slice(receiveKey, 0, KeyLength / 2);
+            _recvMac = Bytes.Slice(receiveKey, KeyLength / 2, KeyLength / 2);
             _transmit = transmit;
             _deliver = deliver;
         }
